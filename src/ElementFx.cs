@@ -18,7 +18,7 @@ namespace WhisperArsenal
 
         public static void Attach(FxAnchor a, Element element, Color tint, bool withLight)
         {
-            if (a == null || a.Parent == null || element == Element.Nenhum) return;
+            if (a == null || a.Parent == null || element == Element.None) return;
             if (!EnsureMaterials()) return;
 
             var go = new GameObject("WA_FX_" + element);

@@ -62,8 +62,8 @@ internal static class ElementStatus
 
     public static StatusEffect Get(Element e)
     {
-        // Element.Normal never gets a status effect, even if it were added to Texts.
-        if (e == Element.Normal || !Texts.ContainsKey(e)) return null;
+        // Element.None never gets a status effect, even if it were added to Texts.
+        if (e == Element.None || !Texts.ContainsKey(e)) return null;
 
         // Unity's overloaded null check means a destroyed cached status is rebuilt rather than
         // returned.
