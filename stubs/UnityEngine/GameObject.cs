@@ -21,7 +21,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => _active;
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -209,11 +208,7 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public Transform parent
-        {
-            get { return _parent; }
-            set { SetParent(value, true); }
-        }
+        public Transform parent => _parent;
 
         public Transform root => _parent == null ? this : _parent.root;
 
@@ -257,11 +252,7 @@ namespace UnityEngine
             set { localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value; }
         }
 
-        public Vector3 eulerAngles
-        {
-            get { return rotation.eulerAngles; }
-            set { rotation = Quaternion.Euler(value); }
-        }
+        public Vector3 eulerAngles => rotation.eulerAngles;
 
         /// <summary>The product of the scales up the hierarchy, as the engine approximates it.</summary>
         public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);

@@ -16,11 +16,6 @@ namespace UnityEngine
         public static Vector2 zero => new Vector2(0f, 0f);
         public static Vector2 one => new Vector2(1f, 1f);
 
-        public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
-        public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
     }
 
     public struct Vector3 : IFormattable
@@ -85,12 +80,6 @@ namespace UnityEngine
         public static Vector3 operator *(float d, Vector3 a) => a * d;
         public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
 
-        /// <summary>Equal within the engine's tolerance of 1e-5 on the distance.</summary>
-        public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
-        public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
-        public override bool Equals(object other) => other is Vector3 v && x == v.x && y == v.y && z == v.z;
-        public override int GetHashCode() => HashCode.Combine(x, y, z);
-
         public override string ToString() => ToString("F2", CultureInfo.InvariantCulture);
         public string ToString(string format) => ToString(format, CultureInfo.InvariantCulture);
         public string ToString(string format, IFormatProvider provider)
@@ -134,8 +123,6 @@ namespace UnityEngine
         /// <summary>Z first, then X, then Y, as the engine applies Euler angles.</summary>
         public static Quaternion Euler(float x, float y, float z) =>
             AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-
-        public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
 
         public Vector3 eulerAngles
         {
@@ -405,9 +392,6 @@ namespace UnityEngine
         public bool Equals(Color o) => r.Equals(o.r) && g.Equals(o.g) && b.Equals(o.b) && a.Equals(o.a);
         public override bool Equals(object other) => other is Color c && Equals(c);
         public override int GetHashCode() => HashCode.Combine(r, g, b, a);
-
-        public override string ToString() =>
-            string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
     }
 
     public static class Mathf

@@ -43,8 +43,6 @@ namespace UnityEngine
 
         public static implicit operator bool(Object o) => !IsNull(o);
 
-        public override string ToString() => IsNull(this) ? "null" : name + " (" + GetType().FullName + ")";
-
         public static void Destroy(Object obj) => Destroy(obj, 0f);
 
         /// <summary>Destroyed at the end of the frame in which <paramref name="t"/> seconds have passed.</summary>

@@ -8,15 +8,15 @@ using System.Runtime.CompilerServices;
 namespace UnityEngine
 {
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
+    public enum ParticleSystemSimulationSpace { Local, World }
     public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
-    public enum ParticleSystemCullingMode { Automatic, PauseAndCatchup, Pause, AlwaysSimulate }
+    public enum ParticleSystemCullingMode { Automatic, AlwaysSimulate }
     public enum ParticleSystemShapeType { Sphere, Hemisphere, Cone, Circle, SingleSidedEdge, Mesh }
-    public enum ParticleSystemMeshShapeType { Vertex, Edge, Triangle }
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh }
-    public enum ParticleSystemRenderSpace { View, World, Local }
-    public enum ParticleSystemAnimationType { WholeSheet, SingleRow }
-    public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
+    public enum ParticleSystemMeshShapeType { Vertex, Triangle }
+    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, Mesh }
+    public enum ParticleSystemRenderSpace { View, World }
+    public enum ParticleSystemAnimationType { WholeSheet }
+    public enum ParticleSystemCurveMode { Constant, Curve, TwoConstants }
     public enum ParticleSystemGradientMode { Color, Gradient, TwoColors }
 
     public struct Keyframe

@@ -8,19 +8,19 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
     public enum IndexFormat { UInt16, UInt32 }
 }
 
 namespace UnityEngine
 {
-    public enum LightType { Spot, Directional, Point }
-    public enum LightShadows { None, Hard, Soft }
-    public enum LineTextureMode { Stretch, Tile }
-    public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
+    public enum LightType { Point }
+    public enum LightShadows { None }
+    public enum LineTextureMode { Stretch }
+    public enum TextureFormat { RGBA32 }
     public enum RenderTextureFormat { ARGB32 }
     public enum TextureWrapMode { Repeat, Clamp }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Point, Bilinear }
 
     public class Renderer : Component
     {
@@ -320,7 +320,6 @@ namespace UnityEngine
         public Color GetColor(int nameID) => GetColor(Shader.NameOf(nameID));
         public void SetColor(string name, Color value) => _values[name] = value;
         public void SetColor(int nameID, Color value) => SetColor(Shader.NameOf(nameID), value);
-        public float GetFloat(string name) => Get(name, 0f);
         public void SetFloat(string name, float value) => _values[name] = value;
         public Texture GetTexture(string name) => Get<Texture>(name, null);
         public void SetTexture(string name, Texture value) => _values[name] = value;
@@ -349,7 +348,6 @@ namespace UnityEngine
 
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public class Texture : Object

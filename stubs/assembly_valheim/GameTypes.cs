@@ -51,20 +51,9 @@ public class Attack
 
 public class HitData
 {
-    [Flags]
-    public enum DamageType
-    {
-        Blunt = 1,
-        Slash = 2,
-        Pierce = 4,
-        Fire = 32,
-        Frost = 64,
-        Lightning = 128,
-        Poison = 256,
-        Spirit = 512
-    }
+    public enum DamageType { Frost = 64 }
 
-    public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak }
+    public enum DamageModifier { Normal, Resistant, Weak }
 
     [Serializable]
     public struct DamageModPair

@@ -232,8 +232,8 @@ namespace WhisperArsenal.Tests
             try
             {
                 Plugin.ShieldSize.Value = 1.5f;
-                Plugin.ShieldFlip.Value = true;
                 Assert.Equal(scale * 1.5f, model.localScale.x, 4);
+                Plugin.ShieldFlip.Value = true;
                 Assert.Equal(1f, (model.localRotation * Vector3.forward).z, 3);
             }
             finally
@@ -253,6 +253,7 @@ namespace WhisperArsenal.Tests
             Assert.Equal("$wa_se_frost_tip", chilled.m_tooltip);
             Assert.Equal(4f, chilled.m_ttl);
             Assert.Equal("WA_fx_snowflake", chilled.m_icon.texture.name);
+            Assert.Equal(32, chilled.m_icon.texture.width);
             EffectList.EffectData body = chilled.m_startEffects.m_effectPrefabs.Single();
             Assert.True(body.m_attach && body.m_scale);
             Assert.Same(Host.Prefab("WA_StatusFx_Frost"), body.m_prefab);
