@@ -209,6 +209,7 @@ namespace UnityEngine
                 foreach (object item in (IList)value) l.Add(Copy(item, map));
                 return l;
             }
+            // A particle system keeps its module values in such a dictionary.
             if (value is Dictionary<string, object> d) return new Dictionary<string, object>(d);
             if (t.IsSerializable && t.Assembly != typeof(object).Assembly && t.Assembly != typeof(Object).Assembly)
             {
