@@ -364,7 +364,7 @@ namespace WhisperArsenal
             // Vértices na mesma posição (em 1/2000 do comprimento) contam como um só.
             float weldTol = 2000f;
             Dictionary<Vector3Int, int> grid = new Dictionary<Vector3Int, int>();
-            int[] vk = new int[pos.Length];
+            int[] weldId = new int[pos.Length];
             for (int i = 0; i < pos.Length; i++)
             {
                 // Positions are divided by the mesh height and rounded on a grid of 1/2000 of it.
@@ -372,12 +372,12 @@ namespace WhisperArsenal
                 // 0.001 apart. This joins seams where UV or normal splits duplicated a vertex.
                 Vector3Int key = Vector3Int.RoundToInt(pos[i] / len * weldTol);
                 if (!grid.TryGetValue(key, out int gi)) grid[key] = gi = grid.Count;
-                vk[i] = gi;
+                weldId[i] = gi;
             }
             int[] parent = Enumerable.Range(0, grid.Count).ToArray();
             // Union-find lookup with path halving. Every triangle joins its three corners into one
             // set, so each set is one connected piece.
-            int dd(int x) { while (parent[x] != x) x = parent[x] = parent[parent[x]]; return x; }
+            int Root(int x) { while (parent[x] != x) x = parent[x] = parent[parent[x]]; return x; }
             var tris = new List<(int sub, int a, int b, int c)>();
             for (int s = 0; s < mesh.subMeshCount; s++)
             {
@@ -385,11 +385,11 @@ namespace WhisperArsenal
                 for (int i = 0; i < idx.Length; i += 3)
                 {
                     tris.Add((s, idx[i], idx[i + 1], idx[i + 2]));
-                    int ra = dd(vk[idx[i]]), rb = dd(vk[idx[i + 1]]), rc = dd(vk[idx[i + 2]]);
+                    int ra = Root(weldId[idx[i]]), rb = Root(weldId[idx[i + 1]]), rc = Root(weldId[idx[i + 2]]);
                     parent[rb] = ra; parent[rc] = ra;
                 }
             }
-            var groups = tris.GroupBy(t => dd(vk[t.a])).ToList();
+            var groups = tris.GroupBy(t => Root(weldId[t.a])).ToList();
 
             var keep = new List<(int, int, int, int)>();
             // Grupos de 20 ou mais triângulos, acima de 45% do comprimento e acima do
@@ -434,13 +434,13 @@ namespace WhisperArsenal
             // The remaining mesh keeps the full vertex arrays, and only its triangle lists drop
             // the pieces. Submesh count and order stay the same, so the same material array still
             // fits.
-            Mesh out2 = new Mesh { name = mesh.name, indexFormat = mesh.indexFormat,
+            Mesh remaining = new Mesh { name = mesh.name, indexFormat = mesh.indexFormat,
                 vertices = pos, normals = nrm, uv = uv };
-            out2.subMeshCount = mesh.subMeshCount;
+            remaining.subMeshCount = mesh.subMeshCount;
             for (int s = 0; s < mesh.subMeshCount; s++)
-                out2.SetTriangles(keep.Where(t => t.Item1 == s).SelectMany(t => new[] { t.Item2, t.Item3, t.Item4 }).ToList(), s);
-            out2.RecalculateBounds();
-            return out2;
+                remaining.SetTriangles(keep.Where(t => t.Item1 == s).SelectMany(t => new[] { t.Item2, t.Item3, t.Item4 }).ToList(), s);
+            remaining.RecalculateBounds();
+            return remaining;
         }
 
         /// <summary>Distância do cabo até a ponta do modelo vanilla.</summary>
@@ -789,7 +789,7 @@ namespace WhisperArsenal
                 return false;
             }
             RawMesh rest = RawMesh.Load(def.Model);
-            RawMesh calibrado = RawMesh.Load(def.Model + "_loaded");
+            RawMesh loadedModel = RawMesh.Load(def.Model + "_loaded");
             Texture2D paletteTex = TextureTools.LoadTexture(def.Model + "_tex");
             // The "_loaded" model is optional, but the rest model and its texture are required.
             if (rest == null || paletteTex == null) return false;
@@ -823,14 +823,14 @@ namespace WhisperArsenal
             }
             Swap(unloaded, rest);
             // Without a "_loaded" model, the loaded state reuses the rest model.
-            Swap(loaded, calibrado ?? rest);
+            Swap(loaded, loadedModel ?? rest);
 
             // The limbs mesh reuses the rest positions. Submesh 1 of the unloaded mesh indexes
             // those same positions, because it was built from the same arrays.
-            Mesh m2 = new Mesh { name = "WA_" + def.Model + "_limbs", vertices = rest.Positions,
+            Mesh limbMesh = new Mesh { name = "WA_" + def.Model + "_limbs", vertices = rest.Positions,
                 normals = rest.Normals };
-            m2.triangles = unloaded.sharedMesh.GetTriangles(1); // só os braços
-            m2.RecalculateBounds();
+            limbMesh.triangles = unloaded.sharedMesh.GetTriangles(1); // só os braços
+            limbMesh.RecalculateBounds();
             Transform host = visual.transform;
             limbs = new CrossbowLimbs
             {
@@ -838,10 +838,10 @@ namespace WhisperArsenal
                 LocalPosition = attach.InverseTransformPoint(host.position),
                 LocalRotation = Quaternion.Inverse(attach.rotation) * host.rotation,
                 LocalScale = host.lossyScale,
-                Mesh = m2
+                Mesh = limbMesh
             };
 
-            Plugin.Log.LogInfo($"{prefab.name}: besta própria em Unloaded/Loaded ({rest.Positions.Length}/{(calibrado != null ? calibrado.Positions.Length : 0)} vértices), braços com {m2.triangles.Length / 3} triângulos para os efeitos.");
+            Plugin.Log.LogInfo($"{prefab.name}: besta própria em Unloaded/Loaded ({rest.Positions.Length}/{(loadedModel != null ? loadedModel.Positions.Length : 0)} vértices), braços com {limbMesh.triangles.Length / 3} triângulos para os efeitos.");
             return true;
         }
 
@@ -866,13 +866,13 @@ namespace WhisperArsenal
             {
                 Mesh mesh = sr.sharedMesh;
                 if (mesh == null || mesh.blendShapeCount == 0) continue;
-                Matrix4x4 toWorld = f.Attach.worldToLocalMatrix * sr.transform.localToWorldMatrix;
+                Matrix4x4 toLocal = f.Attach.worldToLocalMatrix * sr.transform.localToWorldMatrix;
                 // Only blend shape 0 is read, and its last frame is taken as the full draw. The
                 // first renderer with a non-zero peak wins.
-                int f0 = mesh.GetBlendShapeFrameCount(0) - 1;
+                int lastFrame = mesh.GetBlendShapeFrameCount(0) - 1;
                 Vector3[] full = new Vector3[mesh.vertexCount];
-                mesh.GetBlendShapeFrameVertices(0, f0, full, new Vector3[mesh.vertexCount], new Vector3[mesh.vertexCount]);
-                Vector3[] data = full.Select(d => toWorld.MultiplyVector(d)).ToArray();
+                mesh.GetBlendShapeFrameVertices(0, lastFrame, full, new Vector3[mesh.vertexCount], new Vector3[mesh.vertexCount]);
+                Vector3[] data = full.Select(d => toLocal.MultiplyVector(d)).ToArray();
                 float peak = data.Max(d => d.magnitude);
                 if (peak <= 0.0001f) continue;
                 Vector3 dir = Vector3.zero;
@@ -885,7 +885,7 @@ namespace WhisperArsenal
                     Shape = 0,
                     Pull = peak,
                     Dir = dir.normalized,
-                    FrameWeight = mesh.GetBlendShapeFrameWeight(0, f0)
+                    FrameWeight = mesh.GetBlendShapeFrameWeight(0, lastFrame)
                 };
             }
             // An empty result has Source null and Pull 0. Callers read that as "no vanilla draw".
@@ -995,8 +995,8 @@ namespace WhisperArsenal
 
             Bounds mb = raw.Bounds;
             // The larger of the model's x and y extents is fitted to the vanilla face size.
-            float faceMin = Mathf.Max(mb.size.x, mb.size.y);
-            float modelScale = plane.FaceSize * def.ShieldScale / Mathf.Max(0.0001f, faceMin);
+            float modelFace = Mathf.Max(mb.size.x, mb.size.y);
+            float modelScale = plane.FaceSize * def.ShieldScale / Mathf.Max(0.0001f, modelFace);
             // Gap between the hand and the back of the vanilla face. It is clamped to -0.05..0.08
             // before it goes to WAShieldFit.
             float backOffset = Mathf.Abs(along) - plane.HalfThickness;
@@ -1032,7 +1032,7 @@ namespace WhisperArsenal
                 Parent = obj.transform,
                 Center = new Vector3(0f, 0f, -mb.size.z * 0.25f),
                 Rotation = Quaternion.identity,
-                Radius = faceMin * 0.5f
+                Radius = modelFace * 0.5f
             };
 
             Plugin.Log.LogInfo(prefab.name + ": escudo vanilla diâmetro " + plane.FaceSize.ToString("F2") +
@@ -1150,7 +1150,7 @@ namespace WhisperArsenal
             };
         }
 
-        #region Receita
+        #region Linhas da paleta
 
         /// <summary>Linha da paleta (64 linhas, de cima para baixo) de uma UV.</summary>
         private static int RowOf(Vector2 uv)
