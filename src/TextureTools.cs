@@ -122,16 +122,16 @@ namespace WhisperArsenal
             // An enum's hash is its underlying value, so the seed is stable per element. Jitter
             // and sparks draw from one sequence, so reordering the draws changes every blade.
             var rng = new System.Random(element.GetHashCode() * 7919 + 17); // semente por elemento: toda lâmina nasce com mossas determinísticas
-            var jitter = new float[64];
-            for (var i = 0; i < 64; i++) jitter[i] = (float)rng.NextDouble();
+            var jitter = new float[w];
+            for (var i = 0; i < w; i++) jitter[i] = (float)rng.NextDouble();
             // Five-tap average clamped at the ends, so jag[0] = (3·j0 + j1 + j2) / 5. It is
-            // indexed by x, so these arrays must stay as wide as w.
-            var jag = new float[64]; // média móvel das pequenas irregularidades
-            for (var x = 0; x < 64; x++)
+            // indexed by x.
+            var jag = new float[w]; // média móvel das pequenas irregularidades
+            for (var x = 0; x < w; x++)
             {
-                var t2 = 0f;
-                for (var k = -2; k <= 2; k++) t2 += jitter[Mathf.Clamp(x + k, 0, 63)];
-                jag[x] = t2 / 5f;
+                var sum = 0f;
+                for (var k = -2; k <= 2; k++) sum += jitter[Mathf.Clamp(x + k, 0, w - 1)];
+                jag[x] = sum / 5f;
             }
             var sparks = new float[w * h]; // ruído por pixel (flocos de neve)
             for (var i = 0; i < sparks.Length; i++) sparks[i] = (float)rng.NextDouble();
@@ -183,7 +183,7 @@ namespace WhisperArsenal
                         }
                         case Element.Spirit:
                         {
-                            var swirl = Mathf.Sin(6.2831855f * v * 3f + u * 6f); // Hélices espirais
+                            var swirl = Mathf.Sin(Mathf.PI * 2f * v * 3f + u * 6f); // Hélices espirais
                             emisValue = Mathf.Max(emisValue, 0.85f * Mathf.Pow(Mathf.Max(0f, swirl), 3f) * dent);
                             break;
                         }
@@ -225,8 +225,7 @@ namespace WhisperArsenal
             tex.SetPixels(px);
             tex.Apply(true);
 
-            var emiTex = new Texture2D(w, h, TextureFormat.RGBA32, true) { name = "WA_blade_glow_" + element.ToString(), filterMode = FilterMode.Bilinear, wrapModeU = TextureWrapMode.Clamp, wrapModeV = TextureWrapMode.Repeat };
-            emission = emiTex;
+            emission = new Texture2D(w, h, TextureFormat.RGBA32, true) { name = "WA_blade_glow_" + element.ToString(), filterMode = FilterMode.Bilinear, wrapModeU = TextureWrapMode.Clamp, wrapModeV = TextureWrapMode.Repeat };
             emission.SetPixels(emi);
             emission.Apply(true);
 
@@ -297,7 +296,7 @@ namespace WhisperArsenal
                         {
                             var xx = x + dx;
                             if (xx < 0 || xx >= w) continue;
-                            var d = Mathf.Sqrt((float)(dx * dx + dy * dy));
+                            var d = Mathf.Sqrt(dx * dx + dy * dy);
                             if (d > 4f) continue;
                             best = Mathf.Max(best, px[yy * w + xx].a * (1f - d / 5f));
                         }
