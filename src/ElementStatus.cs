@@ -143,7 +143,7 @@ internal static class ElementStatus
                     false, true, true, false, false, false, 0f, 0.6f, 0f, false, 0f);
                 StaffFx.Sys(corpo, "brilhos", FxTex.Add("fx_flash"), (0.2f, 0.35f), (0.12f, 0.2f),
                     false, 15f, 0, 0f, 0f,
-                    default((float, float)), Color.white, Ice, 0f, 0f, 0.5f, 0f,
+                    default, Color.white, Ice, 0f, 0f, 0.5f, 0f,
                     false, true, true, false, false, false, 0f, 0.6f, 0f, false, 0f);
                 StaffFx.Light(corpo, Ice, 3f, 0.9f, false, 0f, false);
                 break;
@@ -169,7 +169,7 @@ internal static class ElementStatus
                     false, true, false, true, false, false, 0f, 0.6f, 0f, false, 0f);
                 StaffFx.Sys(corpo, "estalos", FxTex.Add("fx_flash"), (0.05f, 0.09f), (0.45f, 0.75f),
                     false, 14f, 0, 0f, 0f,
-                    default((float, float)), Color.white, new Color(0.55f, 0.75f, 1f), 0f, 0f, 0.5f, 0f,
+                    default, Color.white, new Color(0.55f, 0.75f, 1f), 0f, 0f, 0.5f, 0f,
                     false, true, true, false, false, false, 0f, 0.6f, 0f, false, 0f);
                 StaffFx.Light(corpo, new Color(0.6f, 0.75f, 1f), 4f, 1.4f, true, 0f, true);
                 break;
@@ -180,7 +180,7 @@ internal static class ElementStatus
                     false, true, true, false, false, false, 1.6f, 0.6f, 0f, false, 0f);
                 StaffFx.Sys(corpo, "gotas", FxTex.Alpha("fx_glow"), (0.5f, 0.8f), (0.04f, 0.06f),
                     false, 18f, 0, 0f, 0f,
-                    default((float, float)), new Color(0.35f, 1f, 0.4f), null, 0.9f, 0f, 0.5f, 0f,
+                    default, new Color(0.35f, 1f, 0.4f), null, 0.9f, 0f, 0.5f, 0f,
                     false, false, false, false, false, false, 0f, 0.6f, 0f, false, 0f);
                 StaffFx.Sys(corpo, "bolhas", FxTex.Add("fx_glow"), (0.6f, 1f), (0.05f, 0.09f),
                     false, 12f, 0, 0f, 0f,

@@ -80,7 +80,7 @@ internal static class GameFields
 /// <summary>
 /// Scrolls the blade texture (and its emission map) of the renderer's shared material.
 /// </summary>
-public class WABladeScroll : UnityEngine.MonoBehaviour
+public class WABladeScroll : MonoBehaviour
 {
     public float Speed = 0.35f;
     public int MaterialIndex = 1; // blade material of the sword's sharedMaterials
@@ -110,7 +110,7 @@ public class WABladeScroll : UnityEngine.MonoBehaviour
 /// <summary>
 /// Makes a piece float around its base position, swaying, tilting and spinning.
 /// </summary>
-public class WAFloatPiece : UnityEngine.MonoBehaviour
+public class WAFloatPiece : MonoBehaviour
 {
     public Vector3 Base;
     public float Along;
@@ -138,7 +138,7 @@ public class WAFloatPiece : UnityEngine.MonoBehaviour
 /// <summary>
 /// Fit of the shield swap kit, applied whenever the object is enabled.
 /// </summary>
-public class WAShieldFit : UnityEngine.MonoBehaviour
+public class WAShieldFit : MonoBehaviour
 {
     /// Shield face centre, in handle coordinates (before the fit scale).
     public Vector3 FaceCenter;
@@ -178,7 +178,7 @@ public class WAShieldFit : UnityEngine.MonoBehaviour
     {
         // Unlike FindObjectsOfType, this also returns inactive objects and prefab assets, so
         // future instances pick up the new fit as well.
-        WAShieldFit[] kits = UnityEngine.Resources.FindObjectsOfTypeAll<WAShieldFit>();
+        WAShieldFit[] kits = Resources.FindObjectsOfTypeAll<WAShieldFit>();
         for (int i = 0; i < kits.Length; i++)
         {
             if (kits[i] != null) kits[i].Apply();
@@ -190,7 +190,7 @@ public class WAShieldFit : UnityEngine.MonoBehaviour
 /// Copies a blend shape weight of one skinned mesh onto the first blend shape of another — the pull
 /// of the bow's string.
 /// </summary>
-public class WABowDraw : UnityEngine.MonoBehaviour
+public class WABowDraw : MonoBehaviour
 {
     public SkinnedMeshRenderer Source;
     public SkinnedMeshRenderer Target;
@@ -209,9 +209,9 @@ public class WABowDraw : UnityEngine.MonoBehaviour
 /// <summary>
 /// Periodically restarts any child particle system that has stopped or been paused.
 /// </summary>
-public class WAFxKeeper : UnityEngine.MonoBehaviour
+public class WAFxKeeper : MonoBehaviour
 {
-    private UnityEngine.ParticleSystem[] _systems;
+    private ParticleSystem[] _systems;
     private float _next;
     /// <summary>
     /// This flag is static, so the message is logged once per session across all keepers, not once
@@ -221,15 +221,15 @@ public class WAFxKeeper : UnityEngine.MonoBehaviour
 
     private void OnEnable()
     {
-        _systems = GetComponentsInChildren<UnityEngine.ParticleSystem>(true);
+        _systems = GetComponentsInChildren<ParticleSystem>(true);
         Restart(false);
     }
 
     private void Update()
     {
-        if (UnityEngine.Time.time < _next) return;
+        if (Time.time < _next) return;
         // Stopped systems are checked for twice a second rather than every frame.
-        _next = UnityEngine.Time.time + 0.5f;
+        _next = Time.time + 0.5f;
         Restart(true);
     }
 
@@ -238,7 +238,7 @@ public class WAFxKeeper : UnityEngine.MonoBehaviour
         if (_systems == null) return;
         for (int i = 0; i < _systems.Length; i++)
         {
-            UnityEngine.ParticleSystem ps = _systems[i];
+            ParticleSystem ps = _systems[i];
             // Systems that are stopped and systems that are paused are both restarted. Play(false)
             // leaves children alone because they are already in the array.
             if (ps == null || ps.isPlaying && !ps.isPaused) continue;
