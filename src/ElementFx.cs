@@ -259,10 +259,10 @@ namespace WhisperArsenal
 
         private static Shader FindShader(params string[] names)
         {
-            var alvo = Resources.FindObjectsOfTypeAll<Shader>();
+            var carregados = Resources.FindObjectsOfTypeAll<Shader>();
             foreach (var n in names)
             {
-                var s = alvo.FirstOrDefault(x => x != null && x.name == n) ?? Shader.Find(n);
+                var s = carregados.FirstOrDefault(x => x != null && x.name == n) ?? Shader.Find(n);
                 // Shaders the current GPU cannot run are skipped so the next name in the list is
                 // tried.
                 if (s != null && s.isSupported) return s;

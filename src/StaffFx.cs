@@ -40,7 +40,7 @@ namespace WhisperArsenal
         public static void ApplyBow(WeaponDefinition def, GameObject itemPrefab, object shared)
         {
             int stripped = StripVisuals(itemPrefab);
-            int swappedProj = 0;
+            int strippedEffects = 0;
 
             var attacks = new List<object> { shared };
             // A missing secondary attack field gives null and is skipped.
@@ -63,10 +63,10 @@ namespace WhisperArsenal
                 list.m_effectPrefabs = list.m_effectPrefabs
                     .Where(d => d?.m_prefab == null || !HasVisual(d.m_prefab))
                     .ToArray();
-                swappedProj += before - list.m_effectPrefabs.Length;
+                strippedEffects += before - list.m_effectPrefabs.Length;
             }
 
-            Plugin.Log.LogInfo($"{def.PrefabName}: visual vanilla do arco removido ({stripped} peças, {swappedProj} efeito(s) de ataque).");
+            Plugin.Log.LogInfo($"{def.PrefabName}: visual vanilla do arco removido ({stripped} peças, {strippedEffects} efeito(s) de ataque).");
         }
 
         // --------------------------------------------------- Efeitos da mão esquerda
@@ -311,9 +311,9 @@ namespace WhisperArsenal
             // A null field gets a fresh EffectList, which is written back afterwards.
             var list = field.GetValue(target) as EffectList ?? new EffectList();
             var pieces = list.m_effectPrefabs ?? new EffectList.EffectData[0];
-            var o = pieces.ToList();
-            o.Add(new EffectList.EffectData { m_prefab = prefab, m_enabled = true });
-            list.m_effectPrefabs = o.ToArray();
+            var entries = pieces.ToList();
+            entries.Add(new EffectList.EffectData { m_prefab = prefab, m_enabled = true });
+            list.m_effectPrefabs = entries.ToArray();
             field.SetValue(target, list);
             Swapped.Add($"{where}.{field.Name}:+próprio→{role}");
         }
@@ -513,7 +513,7 @@ namespace WhisperArsenal
             // Starts 0.08 s later and grows from 0.2, so the second ring trails the first.
             Sys(fx, "onda2", FxTex.Add("fx_ring"), (0.40f, 0.45f), (3.4f, 3.4f), false, 0f, 1, 0.08f, 0f, default, Fade(c, 0.6f), default, 0f, 0f, 0.05f, 0f, false, false, false, false, false, false, 1f, 0.2f, 0f);
             // Speed 3–7 and gravity 0.4, white blending to the element colour.
-            Sys(fx, "faiscas", FxTex.Add("fx_glow"), (0.25f, 0.5f), (0.03f, 0.06f), false, 0f, 30, 0f, 0f, (3f, 7f), UnityEngine.Color.white, c, 0.4f,
+            Sys(fx, "faiscas", FxTex.Add("fx_glow"), (0.25f, 0.5f), (0.03f, 0.06f), false, 0f, 30, 0f, 0f, (3f, 7f), Color.white, c, 0.4f,
                 radius: 0.15f, stretch: true);
 
             if (frost)
@@ -523,7 +523,7 @@ namespace WhisperArsenal
                 Shards(fx, 0.05f);
                 Sys(fx, "explosao", FxTex.Add("fx_frost_burst"), (0.45f, 0.5f), (1.2f, 1.3f), false, 0f, 1, 0f, 1f, spin: true);
                 // Gravity 0.12, noise 0.4, radius 0.25 by position.
-                Sys(fx, "flocos", FxTex.Add("fx_snowflake"), (0.8f, 1.3f), (0.05f, 0.1f), false, 0f, 30, 0f, 0f, (1f, 3.5f), UnityEngine.Color.white, Ice, 0.12f, 0.4f, 0.25f,
+                Sys(fx, "flocos", FxTex.Add("fx_snowflake"), (0.8f, 1.3f), (0.05f, 0.1f), false, 0f, 30, 0f, 0f, (1f, 3.5f), Color.white, Ice, 0.12f, 0.4f, 0.25f,
                     spin: true);
                 Sys(fx, "nevoa", FxTex.Add("fx_frost_puff"), (0.55f, 0.7f), (0.55f, 0.75f), false, 0f, 5, 0f, 1f, (0.4f, 1f),
                     radius: 0.2f, spin: true);
@@ -533,11 +533,11 @@ namespace WhisperArsenal
                 Sys(fx, "almas", FxTex.Add("fx_smoke_puff"), (0.70f, 1.10f), (0.35f, 0.6f), false, 0f, 14, 0f, 1f, (0.6f, 1.8f), Fade(c, 0.85f),
                     gravity: -0.12f, radius: 0.25f, spin: true, grow: 1.7f);
                 // Gravity 0, noise 0.6, radius 0.25 by position.
-                Sys(fx, "luzes", FxTex.Add("fx_glow"), (0.6f, 1.1f), (0.04f, 0.08f), false, 0f, 40, 0f, 0f, (1f, 3.5f), UnityEngine.Color.white, c, 0f, 0.6f, 0.25f);
+                Sys(fx, "luzes", FxTex.Add("fx_glow"), (0.6f, 1.1f), (0.04f, 0.08f), false, 0f, 40, 0f, 0f, (1f, 3.5f), Color.white, c, 0f, 0.6f, 0.25f);
                 Sys(fx, "sobem", FxTex.Add("fx_glow"), (1f, 1.6f), (0.05f, 0.09f), false, 0f, 14, 0f, 0f, (0.3f, 0.8f), c,
                     gravity: -0.15f, noise: 0.5f, radius: 0.4f, upward: true);
             }
-            Light(fx, c, 4.5f, 2.600000f, false, 0.5f);
+            Light(fx, c, 4.5f, 2.6f, false, 0.5f);
         }
 
         // ------------------------------------------------------------- Minor
@@ -550,7 +550,7 @@ namespace WhisperArsenal
             bool frost = e == Element.Frost;
             Sys(fx, "fagulhas", FxTex.Add(frost ? "fx_flash" : "fx_glow"), (0.3f, 0.6f), (0.03f, 0.06f), false, 0, burst: frost ? 6 : 10,
                 speed: (1f, 3f),
-                c1: frost ? UnityEngine.Color.white : EmberHot, c2: frost ? Ice : EmberRed,
+                c1: frost ? Color.white : EmberHot, c2: frost ? Ice : EmberRed,
                 spin: frost, stretch: !frost);
         }
 
@@ -678,19 +678,19 @@ namespace WhisperArsenal
                 tsa.cycleCount = Mathf.Max(1, Mathf.RoundToInt(sheet));
             }
 
-            var r2 = go.GetComponent<ParticleSystemRenderer>();
-            r2.sharedMaterial = mat;
-            r2.shadowCastingMode = ShadowCastingMode.Off;
-            r2.receiveShadows = false;
+            var psr = go.GetComponent<ParticleSystemRenderer>();
+            psr.sharedMaterial = mat;
+            psr.shadowCastingMode = ShadowCastingMode.Off;
+            psr.receiveShadows = false;
 
             if (stretch)
             {
-                r2.renderMode = ParticleSystemRenderMode.Stretch;
-                r2.velocityScale = 0.06f;
-                r2.lengthScale = 2f;
+                psr.renderMode = ParticleSystemRenderMode.Stretch;
+                psr.velocityScale = 0.06f;
+                psr.lengthScale = 2f;
             }
             else
-                r2.renderMode = flat ? ParticleSystemRenderMode.HorizontalBillboard : ParticleSystemRenderMode.Billboard;
+                psr.renderMode = flat ? ParticleSystemRenderMode.HorizontalBillboard : ParticleSystemRenderMode.Billboard;
 
             return ps;
         }
@@ -733,16 +733,16 @@ namespace WhisperArsenal
 
         // ---- Malhas "low-poly": poliedros radiais facetados, com a luz cozida na cor de cada triângulo.
 
-        private static UnityEngine.Mesh _lance;
+        private static Mesh _lance;
         /// <summary>
         /// The mesh is built once and shared by every lance and shard.
         /// </summary>
-        private static UnityEngine.Mesh LanceMesh() => _lance != null
+        private static Mesh LanceMesh() => _lance != null
             ? _lance : _lance = Faceted("WA_IceLance", Vector3.forward,
                 new[] { (-0.15f, 0f), (0f, 0.05f), (0.3f, 0.045f), (0.65f, 0f) }, 6); // lança magra de 65cm
 
-        private static UnityEngine.Mesh _spike;
-        private static UnityEngine.Mesh SpikeMesh() => _spike != null
+        private static Mesh _spike;
+        private static Mesh SpikeMesh() => _spike != null
             ? _spike : _spike = Faceted("WA_IceSpike", Vector3.up,
                 new[] { (-0.05f, 0.13f), (0.25f, 0.1f), (1f, 0f) }, 6);
 

@@ -26,15 +26,15 @@ namespace WhisperArsenal
             // Must run before AddTranslation, since it fills these same dictionaries.
             ElementStatus.AddTranslations(english, portuguese); // tempos das tooltips de status
 
-            CustomLocalization L = LocalizationManager.Instance.GetLocalization();
+            CustomLocalization localization = LocalizationManager.Instance.GetLocalization();
             // The language is passed by ref, so the variable is reassigned for each call. Both
             // Portuguese variants share one dictionary.
             string lang = "English";
-            L.AddTranslation(ref lang, english);
+            localization.AddTranslation(ref lang, english);
             lang = "Portuguese_Brazilian";
-            L.AddTranslation(ref lang, portuguese);
+            localization.AddTranslation(ref lang, portuguese);
             lang = "Portuguese_European";
-            L.AddTranslation(ref lang, portuguese);
+            localization.AddTranslation(ref lang, portuguese);
         }
     }
 
@@ -112,8 +112,8 @@ namespace WhisperArsenal
                     if (p.a <= 0.01f) continue;
                     // Rec. 601 luma weights.
                     var luma = p.r * 0.299f + p.g * 0.587f + p.b * 0.114f;
-                    var triado = new Color(luma * tint.r * 1.6f, luma * tint.g * 1.6f, luma * tint.b * 1.6f, p.a);
-                    var mix = Color.Lerp(p, triado, 0.6f);
+                    var tingido = new Color(luma * tint.r * 1.6f, luma * tint.g * 1.6f, luma * tint.b * 1.6f, p.a);
+                    var mix = Color.Lerp(p, tingido, 0.6f);
                     mix.a = p.a;
                     pixels[i] = mix;
                 }
